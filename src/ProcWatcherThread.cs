@@ -60,36 +60,40 @@ namespace ProcessWatcher.NET
 				// One pass per interval: the list is refilled, recoloured, logged and checked for
 				// alarms, and only cleared after the sleep, so the log writers and alarm checks
 				// all read this same snapshot from the list.
-				Process[] pArr = Process.GetProcesses();
-				ListViewItem lvi = null;
-				string[] lvsi = new string[noOfMonitored];
-				foreach (Process p in pArr)
+				// The list and the status bar belong to the window's thread, so they are changed there.
+				lv.Invoke(new MethodInvoker(delegate
 				{
-					if (isSelected(p))
+					Process[] pArr = Process.GetProcesses();
+					ListViewItem lvi = null;
+					string[] lvsi = new string[noOfMonitored];
+					foreach (Process p in pArr)
 					{
-						for (int i = 0; i < noOfMonitored; i++)
+						if (isSelected(p))
 						{
-							lvsi[i] = getValue(p, monitored[i].ToString());
+							for (int i = 0; i < noOfMonitored; i++)
+							{
+								lvsi[i] = getValue(p, monitored[i].ToString());
+							}
+							lvi = new ListViewItem(lvsi);
+							lv.Items.Add(lvi);
 						}
-						lvi = new ListViewItem(lvsi);
-						lv.Items.Add(lvi);
 					}
-				}
 
-				for (int i = 0; i < lv.Items.Count; i++)
-				{
-					// IEEERemainder gives a nonzero result for every odd index, so rows 1, 3, 5
-					// get the odd colour and row 0 the even one.
-					if ((Math.IEEERemainder((double)i, (double)2)) != 0)
+					for (int i = 0; i < lv.Items.Count; i++)
 					{
-						lv.Items[i].BackColor = odd;
+						// IEEERemainder gives a nonzero result for every odd index, so rows 1, 3, 5
+						// get the odd colour and row 0 the even one.
+						if ((Math.IEEERemainder((double)i, (double)2)) != 0)
+						{
+							lv.Items[i].BackColor = odd;
+						}
+						else
+						{
+							lv.Items[i].BackColor = even;
+						}
 					}
-					else
-					{
-						lv.Items[i].BackColor = even;
-					}
-				}
-				sb.Text = "Last update: " + DateTime.Now.ToString();
+					sb.Text = "Last update: " + DateTime.Now.ToString();
+				}));
 
 				// This marker value in file means the snapshot is only shown on screen and never
 				// logged.
@@ -120,7 +124,7 @@ namespace ProcessWatcher.NET
 				}
 				generateAlarms();
 				Thread.Sleep(interval * 1000);
-				lv.Items.Clear();
+				lv.Invoke(new MethodInvoker(lv.Items.Clear));
 			}
 		}//runThread()
 
@@ -737,10 +741,9 @@ namespace ProcessWatcher.NET
 					xmlw.Formatting = System.Xml.Formatting.Indented;
 					xmlw.WriteStartDocument();
 					xmlw.WriteStartElement("ProcessWatcherOutput");
-					// Colons are not allowed in a plain element name, so the time separators are
-					// replaced with dots; the element name also carries the date in short date
-					// format.
-					xmlw.WriteStartElement("ProcessState_" + DateTime.Now.ToShortDateString() + "T" + DateTime.Now.TimeOfDay.ToString().Replace(":", "."));
+					// Colons and slashes are not allowed in a plain element name, so the time's and
+					// the date's separators are replaced with dots; the date is in short date format.
+					xmlw.WriteStartElement("ProcessState_" + DateTime.Now.ToShortDateString().Replace("/", ".") + "T" + DateTime.Now.TimeOfDay.ToString().Replace(":", "."));
 					for (int i = 0; i < lv.Items.Count; i++)
 					{
 						xmlw.WriteStartElement("Process");
@@ -776,7 +779,7 @@ namespace ProcessWatcher.NET
 					xmlw.WriteStartDocument();
 					xmlw.WriteStartElement("ProcessWatcherOutput");
 					xmlw.WriteRaw(old);
-					xmlw.WriteStartElement("ProcessState_" + DateTime.Now.ToShortDateString() + "T" + DateTime.Now.TimeOfDay.ToString().Replace(":", "."));
+					xmlw.WriteStartElement("ProcessState_" + DateTime.Now.ToShortDateString().Replace("/", ".") + "T" + DateTime.Now.TimeOfDay.ToString().Replace(":", "."));
 					for (int i = 0; i < lv.Items.Count; i++)
 					{
 						xmlw.WriteStartElement("Process");
