@@ -492,68 +492,76 @@ namespace ProcessWatcher.NET
 		/// </summary>
 		private bool isSelected(Process p)
 		{
-			//If nothing is supposed to be filtered, return true
-			if (processNameCount == 0 && pids.Length == 0 && ws == -1 && pagem == -1 && privm == -1 && vm == -1)
+			try
 			{
-				return true;
-			}
+				//If nothing is supposed to be filtered, return true
+				if (processNameCount == 0 && pids.Length == 0 && ws == -1 && pagem == -1 && privm == -1 && vm == -1)
+				{
+					return true;
+				}
 			
-			//Filter for processnames
-			for (int i = 0; i < processNameCount; i++)
-			{
-				if (processNames[i].ToString().ToUpper().Equals(p.ProcessName.ToUpper()))
+				//Filter for processnames
+				for (int i = 0; i < processNameCount; i++)
 				{
-					return true;
+					if (processNames[i].ToString().ToUpper().Equals(p.ProcessName.ToUpper()))
+					{
+						return true;
+					}
 				}
-			}
 			
-			//Filter for process IDs
-			for (int i = 0; i < pids.Length; i++)
-			{
-				if (pids[i] == p.Id)
+				//Filter for process IDs
+				for (int i = 0; i < pids.Length; i++)
 				{
-					return true;
+					if (pids[i] == p.Id)
+					{
+						return true;
+					}
 				}
-			}
 
-			//Filter for workingset (min)
-			if (ws > -1)
-			{
-				// Thresholds are in kB and strictly greater, so ws 1000 needs a working set of at
-				// least 1025024 bytes.
-				if (p.WorkingSet / 1024 > ws)
+				//Filter for workingset (min)
+				if (ws > -1)
 				{
-					return true;
+					// Thresholds are in kB and strictly greater, so ws 1000 needs a working set of at
+					// least 1025024 bytes.
+					if (p.WorkingSet / 1024 > ws)
+					{
+						return true;
+					}
 				}
-			}
 
-			//Filter for paged memory (min)
-			if (pagem > -1)
-			{
-				if (p.PagedMemorySize / 1024 > pagem)
+				//Filter for paged memory (min)
+				if (pagem > -1)
 				{
-					return true;
+					if (p.PagedMemorySize / 1024 > pagem)
+					{
+						return true;
+					}
 				}
-			}
 
-			//Filter for private memory (min)
-			if (privm > -1)
-			{
-				if (p.PrivateMemorySize / 1024 > privm)
+				//Filter for private memory (min)
+				if (privm > -1)
 				{
-					return true;
+					if (p.PrivateMemorySize / 1024 > privm)
+					{
+						return true;
+					}
 				}
-			}
 
-			//Filter for virtual memory (min)
-			if (vm > -1)
-			{
-				if (p.VirtualMemorySize / 1024 > vm)
+				//Filter for virtual memory (min)
+				if (vm > -1)
 				{
-					return true;
+					if (p.VirtualMemorySize / 1024 > vm)
+					{
+						return true;
+					}
 				}
+				return false;
 			}
-			return false;
+			catch (InvalidOperationException)
+			{
+				// A process that exits during the pass can no longer be read, so it is not listed.
+				return false;
+			}
 		}
 
 		private string getValue(Process p, string item)
