@@ -213,23 +213,30 @@ namespace ProcessWatcher.NET
 					}
 					if (propertyColumn > -1 && intersection > -1)
 					{
-						// Only one comparison is applied per condition, checked in the order
-						// equals, differentFrom, lessThan, greaterThan.
-						if (ac.equals)
+						try
 						{
-							checkEquals(propertyColumn, intersection, ac);
+							// Only one comparison is applied per condition, checked in the order
+							// equals, differentFrom, lessThan, greaterThan.
+							if (ac.equals)
+							{
+								checkEquals(propertyColumn, intersection, ac);
+							}
+							else if (ac.differentFrom)
+							{
+								checkDiff(propertyColumn, intersection, ac);
+							}
+							else if (ac.lessThan)
+							{
+								checkLessThan(propertyColumn, intersection, ac);
+							}
+							else if (ac.greaterThan)
+							{
+								checkGreaterThan(propertyColumn, intersection, ac);
+							}
 						}
-						else if (ac.differentFrom)
+						catch (FormatException)
 						{
-							checkDiff(propertyColumn, intersection, ac);
-						}
-						else if (ac.lessThan)
-						{
-							checkLessThan(propertyColumn, intersection, ac);
-						}
-						else if (ac.greaterThan)
-						{
-							checkGreaterThan(propertyColumn, intersection, ac);
+							// A value that can't be read as a number or a time, such as "N/A", is not compared.
 						}
 					}
 				}//if (ac.property != "Select property")
@@ -462,7 +469,8 @@ namespace ProcessWatcher.NET
 			if (size / 1024 > maxLogSize && logRotEnabled)
 			{
 				//rotate logs
-				MessageBox.Show("Renaming files");
+				// The box is shown on a thread of its own, so the watch loop goes on while it is open.
+				ThreadPool.QueueUserWorkItem(delegate { MessageBox.Show("Renaming files"); });
 				//delete the oldest log
 				try
 				{

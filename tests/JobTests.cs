@@ -238,8 +238,9 @@ public class JobTests : IDisposable
 		File.WriteAllText(file + ".1", "one");
 		File.WriteAllText(file + ".2", "two");
 		start(monitored("Id") + log("comma", file) + "<maxLogSize>1</maxLogSize><backLogs>2</backLogs><logRotEnabled>true</logRotEnabled>");
-		Assert.True(closeBox(""));
+		// The watch loop goes on while the box is open.
 		Assert.True(pump(() => read(file).StartsWith("Process state @ ")));
+		Assert.True(closeBox(""));
 		Assert.Equal(big, read(file + ".1"));
 		Assert.Equal("one", read(file + ".2"));
 		Assert.False(File.Exists(file + ".3"));
@@ -256,7 +257,9 @@ public class JobTests : IDisposable
 	public void alarmsFollowTheirConditions()
 	{
 		string name = self.ProcessName;
-		start(monitored("Id", "ProcessName", "WorkingSet") + "<pids><int>" + self.Id + "</int></pids><alarmConditions>"
+		// MaxWorkingSet can't be read under Mono, so its cell shows N/A and is not compared.
+		start(monitored("Id", "ProcessName", "WorkingSet", "MaxWorkingSet") + "<pids><int>" + self.Id + "</int></pids><alarmConditions>"
+			+ condition(name, "<property>MaxWorkingSet</property><greaterThan>true</greaterThan><valueToCompareTo>0</valueToCompareTo>", "unread")
 			+ condition(name, "<property>WorkingSet</property><greaterThan>true</greaterThan><valueToCompareTo>0</valueToCompareTo>", "bigger")
 			+ condition(name, "<property>WorkingSet</property><lessThan>true</lessThan><valueToCompareTo>0</valueToCompareTo>", "smaller")
 			+ condition(name.ToUpper(), "<property>ProcessName</property><equals>true</equals><valueToCompareTo>" + name.ToLower() + "</valueToCompareTo>", "named")
