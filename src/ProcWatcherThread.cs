@@ -83,7 +83,7 @@ namespace ProcessWatcher.NET
 					{
 						// IEEERemainder gives a nonzero result for every odd index, so rows 1, 3, 5
 						// get the odd colour and row 0 the even one.
-						if ((Math.IEEERemainder((double)i, (double)2)) != 0)
+						if (Math.IEEERemainder(i, 2) != 0)
 						{
 							lv.Items[i].BackColor = odd;
 						}
