@@ -63,10 +63,8 @@ namespace ProcessWatcher.NET
 				// The list and the status bar belong to the window's thread, so they are changed there.
 				lv.Invoke(new MethodInvoker(delegate
 				{
-					Process[] pArr = Process.GetProcesses();
-					ListViewItem lvi = null;
 					string[] lvsi = new string[noOfMonitored];
-					foreach (Process p in pArr)
+					foreach (Process p in Process.GetProcesses())
 					{
 						if (isSelected(p))
 						{
@@ -74,8 +72,7 @@ namespace ProcessWatcher.NET
 							{
 								lvsi[i] = getValue(p, monitored[i].ToString());
 							}
-							lvi = new ListViewItem(lvsi);
-							lv.Items.Add(lvi);
+							lv.Items.Add(new ListViewItem(lvsi));
 						}
 					}
 
@@ -438,8 +435,7 @@ namespace ProcessWatcher.NET
 			try
 			{
 				// Any failure writing the alarm is swallowed so the watch loop keeps running.
-				Giraffe.AlarmWriter aw = new Giraffe.AlarmWriter(this.alarmPath);
-				aw.writeAlarm("ProcessWatcher.NET", sev, text);
+				new Giraffe.AlarmWriter(this.alarmPath).writeAlarm("ProcessWatcher.NET", sev, text);
 				//To be sure that all alarms in one run get unique timestamps
 				Thread.Sleep(10);
 			}
@@ -453,12 +449,10 @@ namespace ProcessWatcher.NET
 		/// </summary>
 		private void fixLogs()
 		{
-			FileInfo fi;
 			long size = 0;
 			try
 			{
-				fi = new FileInfo(file);
-				size = fi.Length;
+				size = new FileInfo(file).Length;
 			}
 			catch (FileNotFoundException)
 			{
