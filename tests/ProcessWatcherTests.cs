@@ -13,13 +13,13 @@ using Xunit;
 /// Each test writes a settings file, starts the window from it as Main does and reads what the
 /// watch loop did from the window, the log file or the alarm folder.
 /// </summary>
-public class JobTests : IDisposable
+public class ProcessWatcherTests : IDisposable
 {
 	static Process self = Process.GetCurrentProcess();
 	string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 	MainForm form;
 
-	public JobTests()
+	public ProcessWatcherTests()
 	{
 		Directory.CreateDirectory(dir);
 	}
